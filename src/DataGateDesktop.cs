@@ -23,9 +23,12 @@ internal static class Program {
     internal static string InstanceKey {
         get {
             using (var hasher = SHA256.Create()) {
-                // The key combines the user SID with the data root, so each data root gets its own
-                // instance. The first 24 hex characters are 12 hash bytes.
-                var identity = WindowsIdentity.GetCurrent().User.Value + "|" + DataRoot;
+                // The key combines the user SID (the user name under Mono, which has no SID) with the
+                // data root, so each data root gets its own instance. The first 24 hex characters are
+                // 12 hash bytes.
+                string user;
+                try { user = WindowsIdentity.GetCurrent().User.Value; } catch (NotImplementedException) { user = Environment.UserName; }
+                var identity = user + "|" + DataRoot;
                 var hash = hasher.ComputeHash(Encoding.UTF8.GetBytes(identity));
                 return BitConverter.ToString(hash).Replace("-", "").Substring(0, 24);
             }
