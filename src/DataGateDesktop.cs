@@ -61,7 +61,7 @@ internal static class Program {
                 using (var form = new DataGateWindow()) {
                     // The callback fires on a pool thread for every signal, so RequestClose
                     // marshals the close to the UI thread.
-                    var registration = ThreadPool.RegisterWaitForSingleObject(stop, (state, timedOut) => form.RequestClose(), null, -1, false);
+                    var registration = ThreadPool.RegisterWaitForSingleObject(stop, (state, timedOut) => form.RequestClose(), null, Timeout.Infinite, false);
                     // The wait is unregistered before the form is disposed, so a late signal
                     // cannot reach a disposed form.
                     try { Application.Run(form); } finally { registration.Unregister(null); }
