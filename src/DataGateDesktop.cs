@@ -136,7 +136,7 @@ internal sealed class DataGateWindow : Form {
         CancelButton = quit;
         // The backend starts only after Shown, so the handle exists for UpdateUi and startup stays
         // off the UI thread.
-        Shown += (sender, e) => Task.Run((Action)StartBackend);
+        Shown += (sender, e) => Task.Run(StartBackend);
         // Closing can block the UI for up to 4 seconds while the backend stops.
         FormClosing += (sender, e) => StopBackend(true);
     }
